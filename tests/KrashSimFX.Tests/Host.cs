@@ -82,11 +82,13 @@ internal static class Host
         Assert.DoesNotContain(output, l => l.StartsWith("[ERR]"));
 
     // Runs the commands; each plain "shot" writes the next shot into a temporary folder.
-    internal static List<Shot> Shots(string root, params string[] commands)
+    internal static List<Shot> Shots(string root, params string[] commands) => Shots(root, out _, commands);
+
+    internal static List<Shot> Shots(string root, out List<string> output, params string[] commands)
     {
         string dir = Directory.CreateTempSubdirectory("shots").FullName;
         int count = 0;
-        var output = Run(root, commands.Select(c => c == "shot" ? $"shot {dir}/{count++}.ppm" : c).ToArray());
+        output = Run(root, commands.Select(c => c == "shot" ? $"shot {dir}/{count++}.ppm" : c).ToArray());
         NoError(output);
         return Enumerable.Range(0, count).Select(i => Shot.Read($"{dir}/{i}.ppm")).ToList();
     }

@@ -10,15 +10,16 @@ public class SimulationTests
     [Fact]
     public void SimStartTurnsTheLookOnAndTheMapAndSimEndTurnItOff()
     {
-        var output = Host.Run(Host.DebugCopy(), "flight", "sim start", "frames 90", "camera Map", "frames 30",
-            "camera Flight", "frames 30", "sim end", "frames 30", "menu");
+        var shots = Host.Shots(Host.DebugCopy(), out var output, "flight", "sim start", "frames 90", "shot", "camera Map",
+            "frames 30", "shot", "camera Flight", "frames 30", "sim end", "frames 30", "shot", "menu");
+        // The look pixelates into 2x2 blocks; the live picture changes from each pixel to the next.
+        Assert.Equal(new[] { true, false, false }, shots.Select(s => Enumerable.Range(0, 3).All(c => s[0, 5, c] == s[1, 5, c])));
         Host.InOrder(output, Attached, On,
             Mod + "Restored TUFX profile 'TUFX-Default' (camera switched to Map).",
             Attached, On,
             Mod + "[debug] KRASH SimTerminationEvent.",
             Mod + "Restored TUFX profile 'TUFX-Default' (simulation terminated).");
         Assert.Equal(2, output.Count(l => l == On));
-        Host.NoError(output);
     }
 
     [Fact]
