@@ -37,7 +37,7 @@ public static class KSPUtil
     public static string ApplicationRootPath = "";
 }
 
-public enum GameScenes { LOADING, MAINMENU, SPACECENTER, EDITOR, FLIGHT, TRACKSTATION }
+public enum GameScenes { LOADING, MAINMENU, FLIGHT }
 
 public class Vessel : MonoBehaviour { }
 
@@ -65,7 +65,7 @@ public static class GameEvents
 
 public class CameraManager : MonoBehaviour
 {
-    public enum CameraMode { Flight, Map, External, IVA, Internal }
+    public enum CameraMode { Flight, Map, IVA, Internal }
 
     public static CameraManager Instance;
     public CameraMode currentCameraMode;
@@ -94,8 +94,7 @@ public class Game
 
 public class GameParameters
 {
-    [Flags]
-    public enum GameMode { SANDBOX = 1, CAREER = 2, SCIENCE_SANDBOX = 4, ANY = 7 }
+    public enum GameMode { ANY }
 
     public readonly List<CustomParameterNode> customNodes = new List<CustomParameterNode>();
 

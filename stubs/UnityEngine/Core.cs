@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontSave = 52 }
+    public enum HideFlags { None, DontSave }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DisallowMultipleComponent : Attribute { }
@@ -31,7 +31,6 @@ namespace UnityEngine
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => base.GetHashCode();
 
@@ -160,11 +159,20 @@ namespace UnityEngine
 
         public static RenderTexture Screen = new RenderTexture(320, 180, 0, RenderTextureFormat.ARGB32);
 
+        // Calls a message method by name, private ones included; as in Unity, an exception is
+        // logged and the frame goes on.
         internal static void Send(object target, string message, params object[] args)
         {
             MethodInfo method = target.GetType().GetMethod(message,
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            method?.Invoke(target, args);
+            try
+            {
+                method?.Invoke(target, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                Debug.LogError(e.InnerException);
+            }
         }
 
         private static List<MonoBehaviour> Behaviours() =>

@@ -5,10 +5,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum TextureFormat { RGBA32 = 4 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7, ARGBHalf = 2, RGB111110Float = 22 }
+    public enum TextureFormat { RGBA32 }
+    public enum RenderTextureFormat { ARGB32, ARGBHalf, RGB111110Float }
 
     public struct Color
     {
