@@ -43,7 +43,10 @@ namespace TUFX
                 }
                 foreach (ConfigNode node in root.GetNodes("TUFX_CONFIGURATION"))
                     foreach (TUFXScene scene in Enum.GetValues(typeof(TUFXScene)))
-                        if (node.GetValue(scene.ToString()) != null) sceneProfiles[scene] = node.GetValue(scene.ToString());
+                    {
+                        string profileName = node.GetValue(scene.ToString());
+                        if (profileName != null) sceneProfiles[scene] = profileName;
+                    }
             }
             GameEvents.onLevelWasLoaded.Add(OnLevelWasLoaded);
         }
@@ -51,9 +54,9 @@ namespace TUFX
         // A flight scene starts in the flight view, with that view's configured profile.
         private void OnLevelWasLoaded(GameScenes scene)
         {
-            string name = GetProfileNameForScene(TUFXScene.Flight);
-            if (scene == GameScenes.FLIGHT && name != null && Profiles.ContainsKey(name))
-                ApplyProfile(Profiles[name], TUFXScene.Flight);
+            string profileName = GetProfileNameForScene(TUFXScene.Flight);
+            if (scene == GameScenes.FLIGHT && profileName != null && Profiles.ContainsKey(profileName))
+                ApplyProfile(Profiles[profileName], TUFXScene.Flight);
         }
 
         public string GetProfileNameForScene(TUFXScene scene) =>

@@ -159,15 +159,16 @@ namespace UnityEngine
 
         public static RenderTexture Screen = new RenderTexture(320, 180, 0, RenderTextureFormat.ARGB32);
 
-        // Calls a message method by name, private ones included; as in Unity, an exception is
-        // logged and the frame goes on.
+        // A message method by name, private ones included.
+        private static MethodInfo Message(object target, string message) =>
+            target.GetType().GetMethod(message, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+
+        // Calls a message method; as in Unity, an exception is logged and the frame goes on.
         internal static void Send(object target, string message, params object[] args)
         {
-            MethodInfo method = target.GetType().GetMethod(message,
-                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             try
             {
-                method?.Invoke(target, args);
+                Message(target, message)?.Invoke(target, args);
             }
             catch (TargetInvocationException e)
             {
@@ -208,9 +209,7 @@ namespace UnityEngine
             picture(image);
             foreach (Component c in view.gameObject.components.ToList())
             {
-                if (c.destroyed || c.GetType().GetMethod("OnRenderImage",
-                        BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance) == null)
-                    continue;
+                if (c.destroyed || Message(c, "OnRenderImage") == null) continue;
                 var output = new RenderTexture(Screen.width, Screen.height, 0, RenderTextureFormat.ARGB32);
                 Send(c, "OnRenderImage", image, output);
                 image = output;
