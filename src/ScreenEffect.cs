@@ -39,7 +39,8 @@ namespace KrashSimFX
 
         /// <summary>
         /// This text is part of the resource key in EnsureResources, so any change to a field
-        /// rebuilds the overlay textures. InvariantCulture keeps the key stable across locales.
+        /// rebuilds the overlay textures. Resolve gives the strengths in whole percents, which P0
+        /// keeps apart. InvariantCulture keeps the key stable across locales.
         /// </summary>
         public override string ToString()
         {
