@@ -1,5 +1,4 @@
 using System.Globalization;
-using KrashSimFX;
 
 namespace KrashSimFX
 {
