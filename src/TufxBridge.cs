@@ -72,14 +72,14 @@ namespace KrashSimFX
                 Type profileType = ReflectionUtil.Require(asm.GetType("TUFX.TUFXProfile"), "TUFX.TUFXProfile");
                 sceneEnum = ReflectionUtil.Require(asm.GetType("TUFX.TUFXScene"), "TUFX.TUFXScene");
 
-                instanceField = ReflectionUtil.Require(loaderType.GetField("INSTANCE", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static), "TexturesUnlimitedFXLoader.INSTANCE");
-                currentNameProp = ReflectionUtil.Require(loaderType.GetProperty("CurrentProfileName", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance), "CurrentProfileName");
-                profilesProp = ReflectionUtil.Require(loaderType.GetProperty("Profiles", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance), "Profiles");
+                instanceField = ReflectionUtil.Require(loaderType.GetField("INSTANCE", ReflectionUtil.AnyStatic), "TexturesUnlimitedFXLoader.INSTANCE");
+                currentNameProp = ReflectionUtil.Require(loaderType.GetProperty("CurrentProfileName", ReflectionUtil.AnyInstance), "CurrentProfileName");
+                profilesProp = ReflectionUtil.Require(loaderType.GetProperty("Profiles", ReflectionUtil.AnyInstance), "Profiles");
                 applyProfileMethod = ReflectionUtil.Require(
-                    loaderType.GetMethod("ApplyProfile", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { profileType, sceneEnum }, null),
+                    loaderType.GetMethod("ApplyProfile", ReflectionUtil.AnyInstance, null, new[] { profileType, sceneEnum }, null),
                     "ApplyProfile(TUFXProfile, TUFXScene)");
                 profileForSceneMethod = ReflectionUtil.Require(
-                    loaderType.GetMethod("GetProfileNameForScene", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { sceneEnum }, null),
+                    loaderType.GetMethod("GetProfileNameForScene", ReflectionUtil.AnyInstance, null, new[] { sceneEnum }, null),
                     "GetProfileNameForScene(TUFXScene)");
 
                 // HasProfile and Apply look profiles up by name through IDictionary.Contains and
