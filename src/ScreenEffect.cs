@@ -44,10 +44,9 @@ namespace KrashSimFX
         /// </summary>
         public override string ToString()
         {
-            var system = System.Globalization.CultureInfo.InvariantCulture;
             // The shutter is shown as an angle, for example 0.5 gives 180°.
             string blur = MotionBlur ? Mathf.RoundToInt(Shutter * 360f) + "°" : "off";
-            return string.Format(system,
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "simFps={0}, motionBlur={1}, resolution={2:P0}, scanlines={3:P0}/{4}, band={5:P0}",
                 SimFps, blur, Scale, ScanlineStrength, ScanlineSize, BandStrength);
         }
@@ -367,7 +366,7 @@ namespace KrashSimFX
                 // Distance wraps across the tile edge so the pattern is continuous between
                 // repeats. For period 4, row 3 gives min(2, 2) / 2 = 1.
                 d = Mathf.Min(d, period - d) / half;     // 0 at the centre, 1 midway between lines
-                gauss[row] = 1f - Mathf.Exp(-(d * d) / 0.2888f); // 2 * BeamSigma^2
+                gauss[row] = 1f - Mathf.Exp(-(d * d) / (2f * BeamSigma * BeamSigma));
                 peak = Mathf.Max(peak, gauss[row]);
             }
 
