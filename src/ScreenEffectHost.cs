@@ -57,8 +57,8 @@ namespace KrashSimFX
             switch (scene)
             {
                 case "Map":
-                    var galaxy = ScaledCamera.Instance;
-                    return galaxy != null ? galaxy.cam : null;
+                    var scaledCamera = ScaledCamera.Instance;
+                    return scaledCamera != null ? scaledCamera.cam : null;
                 case "Internal":
                     var internalCamera = InternalCamera.Instance;
                     return internalCamera != null ? internalCamera.GetComponent<Camera>() : null;
